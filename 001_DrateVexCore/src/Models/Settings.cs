@@ -1,0 +1,120 @@
+using DrateVex.Core.Common;
+using System;
+using System.IO;
+using System.Reflection;
+using System.Xml.Serialization;
+
+namespace DrateVex.Core.Models
+{
+    /// <summary>
+    /// Per-user settings kept as XML under the roaming application data folder. Pairs such as
+    /// IsProductionEnvironment and IsTestingEnvironment are separate flags, and nothing here keeps
+    /// them exclusive.
+    /// </summary>
+    public class Settings
+    {
+        public Boolean DebugMode { get; set; } 
+
+        public Boolean IsRemember { get; set; }
+
+        public string Email { get; set; }
+
+        /// <summary>
+        /// Stored as serialized, in plain XML.
+        /// </summary>
+        public string Password { get; set; }
+
+        public Boolean IsProductionEnvironment { get; set; }
+
+        public Boolean IsTestingEnvironment { get; set; }
+
+        public Boolean LinkToCategoriesYes { get; set; }
+
+        public Boolean LinkToCategoriesNo { get; set; }
+
+        /// <summary>
+        /// Errors are logged and swallowed, so callers cannot tell that a save failed.
+        /// </summary>
+        public static void Save(Settings settings) {
+            try {
+                var path = GetSettingsFilePath();
+                var data = XmlSerialize<Settings>(settings);
+                File.WriteAllText(path, data);
+            }
+            catch (Exception ex) {
+                Logger.WriteLog(LogLevelL4N.Error, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + " : " + ex.Message, null);
+            }
+        }
+
+        /// <summary>
+        /// A missing or empty file gives the defaults. A read or parse error returns null, because
+        /// XmlDeserialize yields null on bad XML, so callers must handle null.
+        /// </summary>
+        public static Settings Load() {
+            try {
+                var data = GetSettingsString();
+                var settings = string.IsNullOrEmpty(data) ? new Settings { 
+                    IsRemember = true,
+                    IsProductionEnvironment = true,
+                    IsTestingEnvironment = false,
+                    LinkToCategoriesYes = true,
+                    LinkToCategoriesNo = false
+                } : XmlDeserialize<Settings>(data);
+                return settings;
+            }
+            catch (Exception ex) {
+                Logger.WriteLog(LogLevelL4N.Error, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + " : " + ex.Message, null);
+                return null;
+            }
+        }
+
+        #region Private Methods
+
+        /// <summary>
+        /// Needs a public parameterless constructor, which XmlSerializer requires.
+        /// </summary>
+        private static string XmlSerialize<T>(T obj) where T : class, new() {
+            if (obj == null) throw new ArgumentNullException(nameof(obj));
+            var serializer = new XmlSerializer(typeof(T));
+            using (var stringWriter = new StringWriter()) {
+                serializer.Serialize(stringWriter, obj);
+                return stringWriter.ToString();
+            }
+        }
+
+        private static T XmlDeserialize<T>(string xml) where T : class, new() {
+            if (xml == null) throw new ArgumentNullException(nameof(xml));
+            var serializer = new XmlSerializer(typeof(T));
+            using (var stringReader = new StringReader(xml)) {
+                try {
+                    return (T)serializer.Deserialize(stringReader);
+                }
+                catch {
+                    return null;
+                }
+            }
+        }
+
+        private static string GetSettingsFilePath() {
+            // The folder is created on first use, so saving works on a fresh profile.
+            var folder = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData));
+            var folder1 = Path.Combine(folder, "DrateVex");
+            if (!Directory.Exists(folder1)) { Directory.CreateDirectory(folder1); }
+            var path = Path.Combine(folder1, "settings.xml");
+            return path;
+        }
+
+        private static string GetSettingsString() {
+            try {
+                var path = GetSettingsFilePath();
+                return !File.Exists(path) ? null : File.ReadAllText(path);
+            }
+            catch (Exception ex) {
+                Logger.WriteLog(LogLevelL4N.Error, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType + " : " + ex.Message, null);
+                return null;
+            }
+        }
+
+        #endregion
+    }
+}
