@@ -1,7 +1,6 @@
 using Evnovo.Api.Model.Actors;
 using Evnovo.Api.Model.Annotations;
 using Evnovo.Api.Model.Documents;
-using Evnovo.Api.Model.Error;
 using Evnovo.Api.Model.List;
 using Evnovo.Api.Model.Projects;
 using Evnovo.Api.Model.Projects.Config;
@@ -18,23 +17,23 @@ namespace DrateVex.Core
     /// </summary>
     public class Database : LiteDatabase
     {
-        public LiteCollection<SyncStatus> SyncStatus;
-        public LiteCollection<Project> Projects;
-        public LiteCollection<Meeting> Meetings;
-        public LiteCollection<Note> Notes;
-        public LiteCollection<Form> Forms;
-        public LiteCollection<Document> Documents;
-        public LiteCollection<Folder> Folders;
+        public ILiteCollection<SyncStatus> SyncStatus;
+        public ILiteCollection<Project> Projects;
+        public ILiteCollection<Meeting> Meetings;
+        public ILiteCollection<Note> Notes;
+        public ILiteCollection<Form> Forms;
+        public ILiteCollection<Document> Documents;
+        public ILiteCollection<Folder> Folders;
 
-        public LiteCollection<Chapter> Chapters;
-        public LiteCollection<SubCell> SubCells;
-        public LiteCollection<ParentCell> ParentCells;
-        public LiteCollection<ContactDetails> ContactDetails;
-        public LiteCollection<IssueType> IssueTypes;
-        public LiteCollection<NoteProjectStatus> ProjectStatuses;
-        public LiteCollection<FormTemplate> FormTemplates;
-        public LiteCollection<Document> AttachedDocuments;
-        public LiteCollection<User> Users;
+        public ILiteCollection<Chapter> Chapters;
+        public ILiteCollection<SubCell> SubCells;
+        public ILiteCollection<ParentCell> ParentCells;
+        public ILiteCollection<ContactDetails> ContactDetails;
+        public ILiteCollection<IssueType> IssueTypes;
+        public ILiteCollection<NoteProjectStatus> ProjectStatuses;
+        public ILiteCollection<FormTemplate> FormTemplates;
+        public ILiteCollection<Document> AttachedDocuments;
+        public ILiteCollection<User> Users;
         
 
 
@@ -47,7 +46,7 @@ namespace DrateVex.Core
             return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\DrateVex\" + userAlias + ".db";
         }
 
-        public Database(string path) : base(path)
+        public Database(string path) : base("Filename=" + path + ";Connection=shared")
         {
             SyncStatus = GetCollection<SyncStatus>("syncstatus");
             Projects = GetCollection<Project>("projects");
@@ -69,16 +68,6 @@ namespace DrateVex.Core
             // Uses the same Document type as Documents but stores it in a separate collection, so
             // the two sets of records never mix.
             AttachedDocuments = GetCollection<Document>("attacheddocuments");
-
-            // These indexes back lookups by project or by meeting. EnsureIndex creates the index
-            // only when it does not already exist.
-            ProjectStatuses.EnsureIndex(x => x.Project.Id);
-            ContactDetails.EnsureIndex(x => x.ProjectId);
-            ParentCells.EnsureIndex(x => x.ProjectId);
-            Folders.EnsureIndex(x => x.Project.Id);
-            Meetings.EnsureIndex(x => x.Project.Id);
-            Notes.EnsureIndex(x => x.Meeting.Id);
-            Forms.EnsureIndex(x => x.Meeting.Id);
 
             // The mappings below change the global BsonMapper, so they affect every LiteDatabase
             // in the process. References are stored by id and must be loaded with Include to get
@@ -117,6 +106,17 @@ namespace DrateVex.Core
                 .DbRef(x => x.Meeting, "meetings")
                 .DbRef(x => x.IssueType, "issuetypes")
                 ;
+
+            // These indexes back lookups by project or by meeting. EnsureIndex creates the index
+            // only when it does not already exist. They follow the mappings, so that a reference's
+            // Id is indexed as the same path in every Database.
+            ProjectStatuses.EnsureIndex(x => x.Project.Id);
+            ContactDetails.EnsureIndex(x => x.ProjectId);
+            ParentCells.EnsureIndex(x => x.ProjectId);
+            Folders.EnsureIndex(x => x.Project.Id);
+            Meetings.EnsureIndex(x => x.Project.Id);
+            Notes.EnsureIndex(x => x.Meeting.Id);
+            Forms.EnsureIndex(x => x.Meeting.Id);
         }
     }
 }

@@ -1,5 +1,5 @@
-using Aproplan.Api.Http;
-using Aproplan.Api.Model;
+using Evnovo.Api.Http;
+using Evnovo.Api.Model;
 using System;
 using System.Collections;
 using System.Collections.Generic;

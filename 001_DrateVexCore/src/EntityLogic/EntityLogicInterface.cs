@@ -1,4 +1,4 @@
-using Aproplan.Api.Model;
+using Evnovo.Api.Model;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
-using Aproplan.Api.Http;
-using Aproplan.Api.Http.Utils;
-using Aproplan.Api.Model.Annotations;
+using Evnovo.Api.Http;
+using Evnovo.Api.Http.Utils;
+using Evnovo.Api.Model.Annotations;
 using DrateVex.Core.Helpers;
 using DrateVex.Core.SheetLogic.Modules;
 using static DrateVex.Core.Helper.Util;
@@ -15,7 +15,7 @@ namespace DrateVex.Core.EntityLogic
     /// Pushes sheet rows for Note or Form entities; any other runtime type is rejected by the
     /// generic helpers.
     /// </summary>
-    public class UploadModule<T> where T : Aproplan.Api.Model.Entity
+    public class UploadModule<T> where T : Evnovo.Api.Model.Entity
     {
         public List<UploadModuleError> Errors { get; private set; }
 
@@ -43,7 +43,7 @@ namespace DrateVex.Core.EntityLogic
             ProgressCallback = progressCallback;
         }
 
-        public void UploadToAproplan(CancelationToken cancelToken, dynamic[,] sheetContent)
+        public void UploadToEvnovo(CancelationToken cancelToken, dynamic[,] sheetContent)
         {
             // Counters and the error list are reset so the instance can run one upload after
             // another.

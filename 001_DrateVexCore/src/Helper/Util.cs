@@ -3,13 +3,13 @@ using System.Linq;
 
 namespace DrateVex.Core.Helper
 {
-    public class Util
+    public static class Util
     {
         /// <summary>
         /// Returns the only element of list; throws FormatException when there are zero or more
         /// than one.
         /// </summary>
-        public static T ExistOrThrow<T>(IEnumerable<T> list, string itemTypeSearched, string itemNameSearched)
+        public static T ExistOrThrow<T>(this IEnumerable<T> list, string itemTypeSearched, string itemNameSearched)
         {
             // The sequence is enumerated up to three times, so a lazy query runs again each time.
             if (list.Count() == 0)

@@ -38,7 +38,7 @@ namespace DrateVex.Core.InternalDatabase
         /// <param name="progressCallback">an action called to inform UI of progression : the single sting param is the name of the entity traited</param>
         /// <param name="projectIds">the projects whose dependent entities are synchronized</param>
         /// <returns></returns>
-        public async Task FullResyncDatabase(Action<string> progressCallback, Guid[] projectIds)
+        public async Task FullResyncDatabase(Action<string> progressCallback, params Guid[] projectIds)
         {
             // The file path comes from the global context's current user alias, not from the api
             // passed to the constructor.
@@ -105,7 +105,7 @@ namespace DrateVex.Core.InternalDatabase
         /// Runs one paged sync for an entity and project, applying each batch to the collection and
         /// advancing the in-memory token after each batch.
         /// </summary>
-        private async Task SyncEntity<T>(SyncStatus syncStatus, string entityName, LiteCollection<T> collection, Guid projectId, int i, int N, Func<string, SyncService.SyncBatchCallback<T>, Task> syncAll, Action<string> progressCallback) where T : Entity
+        private async Task SyncEntity<T>(SyncStatus syncStatus, string entityName, ILiteCollection<T> collection, Guid projectId, int i, int N, Func<string, SyncService.SyncBatchCallback<T>, Task> syncAll, Action<string> progressCallback) where T : Entity
         {
             // Returns before any token entry is created when already cancelled.
             if (AbortToken.Cancel) return;

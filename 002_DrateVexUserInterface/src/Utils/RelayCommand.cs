@@ -40,4 +40,15 @@ namespace DrateVex.UserInterface.Utils
             _execute((T)parameter);
         }
     }
+
+    public class RelayCommand : RelayCommand<object>
+    {
+        public RelayCommand(Action<object> execute) : base(execute)
+        {
+        }
+
+        public RelayCommand(Action<object> execute, Predicate<object> canExecute) : base(execute, canExecute)
+        {
+        }
+    }
 }

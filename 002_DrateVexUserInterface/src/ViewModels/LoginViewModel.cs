@@ -5,7 +5,7 @@ using DrateVex.Core;
 using DrateVex.Core.Common;
 using DrateVex.Core.Models;
 using DrateVex.UserInterface.Utils;
-using Aproplan.Api.Http;
+using Evnovo.Api.Http;
 using Microsoft.Extensions.Logging;
 
 namespace DrateVex.UserInterface.ViewModels

@@ -5,13 +5,14 @@ using System.Windows.Input;
 using DrateVex.Core;
 using DrateVex.Core.Models;
 using DrateVex.UserInterface.Utils;
-using Aproplan.Api.Http;
+using Evnovo.Api.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Aproplan.Api.Model.Annotations;
+using Evnovo.Api.Model.Annotations;
 using Newtonsoft.Json;
+using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 using LiteDB;
-using Aproplan.Api.Model;
+using Evnovo.Api.Model;
 
 namespace DrateVex.UserInterface.ViewModels
 {
@@ -145,7 +146,7 @@ namespace DrateVex.UserInterface.ViewModels
         /// File.CreateText overwrites any existing file. Only records created strictly later than
         /// 720 days before today's midnight are included.
         /// </summary>
-        private void dumpEntityList<T>(string directoryPath, LiteCollection<T> collection, Action<T> preprocess) where T : Entity
+        private void dumpEntityList<T>(string directoryPath, ILiteCollection<T> collection, Action<T> preprocess) where T : Entity
         {
             Type classType = typeof(T);
             // Type.ToString is namespace-qualified, so the segment after the last '.' is the short

@@ -21,7 +21,7 @@ namespace DrateVex.UserInterface.ViewModels
         private Microsoft.Office.Interop.Excel.Application ExcelApp;
         public Database Db { get; private set; }
 
-        public UploadViewModel(Microsoft.Office.Interop.Excel.Application application) : base(isUploadView: true) 
+        public UploadViewModel(Microsoft.Office.Interop.Excel.Application application) : base(requireLogged: true) 
         {
             ExcelApp = application;
         }
@@ -79,10 +79,10 @@ namespace DrateVex.UserInterface.ViewModels
 
                     HashSet<string> projectNames = new HashSet<string>();
 
-                    for (int i = 2; i < existingData.GetLength(0); i++)
+                    for (int i = 2; i <= existingData.GetLength(0); i++)
                     {
-                        // Value2 read from a multi-cell range is a 1-based array; the loop starts
-                        // at row 2 and, because the bound is exclusive, never reads the last row.
+                        // Value2 read from a multi-cell range is a 1-based array; the loop reads
+                        // from row 2 to the last row.
                         // Column 5 holds the project name, and duplicates collapse in the set.
                         projectNames.Add((dynamic)existingData[i, 5]);
                     }
@@ -172,7 +172,7 @@ namespace DrateVex.UserInterface.ViewModels
 
 
             // close database!
-            Db.Dispose();
+            Db?.Dispose();
         }
 
         /// <summary>

@@ -33,6 +33,10 @@ namespace DrateVex.UserInterface.Views
                 DialogParticipation.SetRegister(this, DataContext);
                 ((BaseViewModel)DataContext).LoadedCommand.Execute(this);
             };
+            Closing += (sender, args) =>
+            {
+                ((BaseViewModel)DataContext).BeforeCloseCommand.Execute(this);
+            };
             // Unregisters on unload so the view model stops resolving to a closed window.
             Unloaded += (sender, args) => DialogParticipation.SetRegister(this, null);
         }

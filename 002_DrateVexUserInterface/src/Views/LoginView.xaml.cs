@@ -1,4 +1,5 @@
 using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
 using System.Windows;
 
 namespace DrateVex.UserInterface.Views
@@ -18,6 +19,15 @@ namespace DrateVex.UserInterface.Views
             // this window's Close.
             if (Vm.CloseAction == null) Vm.CloseAction = Close;
             InitializeComponent();
+            PasswordBox.Password = Vm.Settings.Password ?? "";
+            Loaded += (sender, args) => DialogParticipation.SetRegister(this, DataContext);
+            Unloaded += (sender, args) => DialogParticipation.SetRegister(this, null);
+        }
+
+        /// <summary>A PasswordBox has no bindable text, so its text is handed to the settings here.</summary>
+        private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            Vm.Settings.Password = PasswordBox.Password;
         }
     }
 }

@@ -1,20 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Aproplan.Api.Http;
-using Aproplan.Api.Model;
-using Aproplan.Api.Model.Actors;
-using Aproplan.Api.Model.Annotations;
-using Aproplan.Api.Model.Annotations.Responses;
-using Aproplan.Api.Model.Documents;
-using Aproplan.Api.Model.IdentificationFiles;
-using Aproplan.Api.Model.List;
-using Aproplan.Api.Model.Projects;
-using Aproplan.Api.Model.Projects.AccessRights;
-using Aproplan.Api.Model.Projects.Config;
-using Aproplan.Api.Model.Projects.Responses;
-using Aproplan.Api.Model.Responses;
-using Aproplan.Api.Tools.Encryption;
+using Evnovo.Api.Http;
+using Evnovo.Api.Model;
+using Evnovo.Api.Model.Actors;
+using Evnovo.Api.Model.Annotations;
+using Evnovo.Api.Model.Documents;
+using Evnovo.Api.Model.List;
+using Evnovo.Api.Model.Projects;
+using Evnovo.Api.Model.Projects.Config;
 using DrateVex.Core.Helper;
 using LiteDB;
 using Microsoft.Win32;
@@ -131,7 +125,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
         /// Rebuilds the linked documents from "folder &gt; document" lines; an empty string yields
         /// an empty list, and any earlier link not listed is left out of the result.
         /// </summary>
-        private List<NoteDocument> UnflattenNoteDocuments(string docsString, List<NoteDocument> existingNoteDocs, LiteCollection<Document> documents, LiteCollection<Folder> folders, Project project)
+        private List<NoteDocument> UnflattenNoteDocuments(string docsString, List<NoteDocument> existingNoteDocs, ILiteCollection<Document> documents, ILiteCollection<Folder> folders, Project project)
         {
             List<NoteDocument> noteDocuments = new List<NoteDocument>();
             if (docsString != "")
@@ -157,7 +151,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
                         // Folders are matched by name within the project only, so a document name
                         // is looked up in every project folder sharing that name.
                         var folderIds = folders.Find(x => x.Project.Id == project.Id && x.Name == folderName).Select(x => x.Id);
-                        Document documentObj = Util.ExistOrThrow(documents.IncludeAll()
+                        Document documentObj = Util.ExistOrThrow(documents.Include(x => x.Folder)
                             .Find(x => x.Name == documentName && folderIds.Contains(x.FolderId)), "linked document", doc);
 
                         noteDocuments.Add(new NoteDocument()
@@ -183,7 +177,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
         /// Builds the people in charge from display names, one per line; existing live entries with
         /// the same tag are reused, and new ones must match a contact of the project.
         /// </summary>
-        private List<NoteInCharge> UnflattenUserInCharge(string inChargeString, List<NoteInCharge> existingInCharge, bool autoLinkCategory, LiteCollection<ContactDetails> contactDetails, Project project, IssueType issueType)
+        private List<NoteInCharge> UnflattenUserInCharge(string inChargeString, List<NoteInCharge> existingInCharge, bool autoLinkCategory, ILiteCollection<ContactDetails> contactDetails, Project project, IssueType issueType)
         {
             List<NoteInCharge> inCharges = new List<NoteInCharge>();
             if (inChargeString != "")
@@ -246,7 +240,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
         /// Resolves a category and subcategory pair by description; null category means no issue
         /// type, and a category without subcategory is rejected.
         /// </summary>
-        private IssueType UnflattenIssueType(string categoryName, string subCategoryName, LiteCollection<Chapter> chapters, LiteCollection<IssueType> issueTypes, Project project)
+        private IssueType UnflattenIssueType(string categoryName, string subCategoryName, ILiteCollection<Chapter> chapters, ILiteCollection<IssueType> issueTypes, Project project)
         {
             IssueType issueType = null;
             if (categoryName != null)
@@ -256,7 +250,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
                     throw new FormatException("Subcategory cannot be empty if category isn't");
                 }
                 Chapter parentChapter = Util.ExistOrThrow(chapters.Find(x => x.Description == categoryName && x.ProjectId == project.Id), "parent category", categoryName);
-                issueType = Util.ExistOrThrow(issueTypes.IncludeAll().Find(x => x.Description == subCategoryName && x.ParentChapter.Id == parentChapter.Id), "category", categoryName + " / " + subCategoryName);
+                issueType = Util.ExistOrThrow(issueTypes.Include(x => x.ParentChapter).Find(x => x.Description == subCategoryName && x.ParentChapter.Id == parentChapter.Id), "category", categoryName + " / " + subCategoryName);
             }
             return issueType;
         }
@@ -265,7 +259,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
         /// Resolves a two-level room the same way; an empty level 1 means no cell, and level 1
         /// without level 2 is rejected.
         /// </summary>
-        private SubCell UnflattenCell(string cellName, string parentCellName, LiteCollection<ParentCell> parentCells, LiteCollection<SubCell> subCells, Project project)
+        private SubCell UnflattenCell(string cellName, string parentCellName, ILiteCollection<ParentCell> parentCells, ILiteCollection<SubCell> subCells, Project project)
         {
             SubCell cell = null;
             if (parentCellName != null)
@@ -275,7 +269,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
                     throw new FormatException("Room (lvl 2) cannot be empty if (lvl 1) isn't");
                 }
                 ParentCell parentCell = Util.ExistOrThrow(parentCells.Find(x => x.ProjectId == project.Id && x.Description == parentCellName), "room (lvl 1)", parentCellName);
-                cell = Util.ExistOrThrow(subCells.IncludeAll().Find(x => x.Description == cellName && x.ParentCell.Id == parentCell.Id), "room", cellName);
+                cell = Util.ExistOrThrow(subCells.Include(x => x.ParentCell).Find(x => x.Description == cellName && x.ParentCell.Id == parentCell.Id), "room", cellName);
             }
             return cell;
         }
@@ -394,7 +388,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
                     }
                     catch (Exception e)
                     {
-                        throw new Exception($"The note with ID {id} does not exist in APROPLAN; maybe, it has been deleted.");
+                        throw new Exception($"The note with ID {id} does not exist in EVNOVO; maybe, it has been deleted.");
                     }
                 }
                 else if (data[3] == "Form")
@@ -405,7 +399,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
                     }
                     catch (Exception e)
                     {
-                        throw new Exception($"The note with ID {id} does not exist in APROPLAN; maybe, it has been deleted.");
+                        throw new Exception($"The note with ID {id} does not exist in EVNOVO; maybe, it has been deleted.");
                     }
                 }
                 else
@@ -415,7 +409,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
 
                 if (existing == null)
                 {
-                    throw new Exception($"The note with ID {id} does not exist in APROPLAN; maybe, it has been deleted.");
+                    throw new Exception($"The note with ID {id} does not exist in EVNOVO; maybe, it has been deleted.");
                 }
 
                 // Loads the references of the cached entity so that names in the row can be
@@ -658,10 +652,10 @@ namespace DrateVex.Core.EntityLogic.Annotations
                         Guid id = noteDocument.Document.Id;
                         // A linked document can be a project document or an attached document, so
                         // the second collection is searched when the first has no match.
-                        noteDocument.Document = db.Documents.IncludeAll(-1).FindById(id);
+                        noteDocument.Document = db.Documents.Include(x => x.Folder).FindById(id);
                         if (noteDocument.Document == null)
                         {
-                            noteDocument.Document = db.AttachedDocuments.IncludeAll(-1).FindById(id);
+                            noteDocument.Document = db.AttachedDocuments.Include(x => x.Folder).FindById(id);
                         }
                         noteDocument.Document.Folder = db.Folders.FindById(noteDocument.Document.FolderId);
                     }
