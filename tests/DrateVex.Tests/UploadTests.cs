@@ -40,14 +40,15 @@ namespace DrateVex.Tests
                 sheet.Cells[edited, NoteBaseLogic.ColSubject + 1].Value2 = "Paint still missing";
                 // The creation date has no property name, so its change is not sent.
                 sheet.Cells[edited, NoteBaseLogic.ColDate + 1].Value2 = 1.0;
-                var newRow = new object[1, logic.ColumnCount()];
-                Excel.SetRow(newRow, 0, new object[] { null, null, null, "Point", "River School", "Handover", null, null, "Finishes", "Paint", "Wall scratched", "Open" });
-                Excel.GetRange(sheet, 6, 1, 1, logic.ColumnCount()).Value2 = newRow;
+                var newRows = new object[2, logic.ColumnCount()];
+                Excel.SetRow(newRows, 0, new object[] { null, null, null, "Point", "River School", "Handover", null, null, "Finishes", "Paint", "Wall scratched", "Open" });
+                Excel.SetRow(newRows, 1, new object[] { null, null, null, "Form", "Harbour Offices", "Snag list", "Checklist", "Safety checklist", null, null, "Friday check" });
+                Excel.GetRange(sheet, 6, 1, 2, logic.ColumnCount()).Value2 = newRows;
 
                 var upload = Upload(sheet, db, logic);
 
                 Assert.Empty(upload.Errors);
-                Assert.Equal(1, upload.CreatedEntities);
+                Assert.Equal(2, upload.CreatedEntities);
                 Assert.Equal(1, upload.UpdatedEntities);
                 var after = TestEnvironment.Row(sheet, edited);
                 Assert.Equal(new object[] { before[0], 2.0, before[NoteBaseLogic.ColCode] }, after.Take(3));
@@ -61,6 +62,9 @@ namespace DrateVex.Tests
                 Assert.Equal("Wall scratched", onService.Subject);
                 Assert.Equal("Paint", db.IssueTypes.FindById(onService.IssueType.Id).Description);
                 Assert.Equal("Wall scratched", db.Notes.FindById(onService.Id).Subject);
+                var form = db.Forms.FindById(Guid.Parse((string)TestEnvironment.Row(sheet, 7)[0]));
+                Assert.Equal(new[] { "Helmets worn?", "Fire exits clear?" }, form.Items.Select(x => x.Question));
+                Assert.All(form.Items, x => Assert.Equal(form.Sections.Single().Id, x.SectionId));
 
                 upload = Upload(sheet, db, logic);
                 Assert.Equal(0, upload.CreatedEntities + upload.UpdatedEntities + upload.Errors.Count);
