@@ -94,8 +94,8 @@ namespace DrateVex.UserInterface.ViewModels
             List<Guid> meetingIds = MeetingList.SelectedItems.Cast<MeetingListItem>().Select(x => Guid.Parse(x.Id)).ToList();
             NoteBaseLogic logic = new NoteBaseLogic(GlobalContext.ApiRequest, GlobalContext.Settings.LinkToCategoriesYes);
             int numColumns = ((EntityLogicInterface<NoteBase>)logic).ColumnCount();
-            List<NoteBase> entities = Db.Notes.Find(x => meetingIds.Contains(x.Meeting.Id)).Cast<NoteBase>()
-                .Concat(Db.Forms.Find(x => meetingIds.Contains(x.Meeting.Id))).ToList();
+            List<NoteBase> entities = Db.Notes.FindAll().Where(x => meetingIds.Contains(x.Meeting.Id)).Cast<NoteBase>()
+                .Concat(Db.Forms.FindAll().Where(x => meetingIds.Contains(x.Meeting.Id))).ToList();
             DownloadModule<NoteBase> download = new DownloadModule<NoteBase>(GlobalContext.ApiRequest, Db, logic, x => LoadingText = x);
 
             try
