@@ -81,9 +81,9 @@ namespace DrateVex.Core
             BsonMapper.Global.Entity<Folder>().DbRef(x => x.Project, "projects");
 
             BsonMapper.Global.Entity<Document>().DbRef(x => x.Folder, "folders");
-            // The collection named here must match the one that holds the referenced records. No
-            // collection above is named "documents".
-            BsonMapper.Global.Entity<NoteDocument>().DbRef(x => x.Document, "documents");
+            // The collection named here must match the one that holds the referenced records, the
+            // project documents' "folderdocuments".
+            BsonMapper.Global.Entity<NoteDocument>().DbRef(x => x.Document, "folderdocuments");
 
             BsonMapper.Global.Entity<SubCell>().DbRef(x => x.ParentCell, "parentcells");
 
@@ -98,7 +98,7 @@ namespace DrateVex.Core
                 .DbRef(x => x.Meeting, "meetings")
                 .DbRef(x => x.Cell, "subcells")
                 .DbRef(x => x.IssueType, "issuetypes")
-                .DbRef(x => x.Status, "projectstatus")
+                .DbRef(x => x.Status, "projectstatuses")
                 ;
 
             BsonMapper.Global.Entity<Form>()

@@ -137,8 +137,8 @@ namespace DrateVex.Core
                 sheet.AutoFilter.ShowAllData();
             }
 
-            // Header row 1 from column 1 to column 1 + numColumns, so numColumns + 1 cells.
-            Range filteredRange = sheet.Range[sheet.Cells[1, 1], sheet.Cells[1, 1 + numColumns]];
+            // Header row 1 from column 1 to column numColumns.
+            Range filteredRange = sheet.Range[sheet.Cells[1, 1], sheet.Cells[1, numColumns]];
 
             // Drop existing filters if any
             sheet.AutoFilterMode = false;

@@ -42,6 +42,12 @@ namespace DrateVex.Tests
                 sheet.Cells[1, 3].Value2 = "Number";
                 var error = Assert.Throws<Exception>(() => TestEnvironment.Download(sheet, db, logic));
                 Assert.Equal(Translation.SHEET_NOT_COMPATIBLE, error.Message);
+
+                // With its last column cleared, the sheet reads one column short of the headers.
+                var narrow = TestEnvironment.NewSheet(logic.ColumnHeaders().Take(logic.ColumnCount() - 1).ToArray());
+                narrow.Cells[2, NoteBaseLogic.ColSubject + 1].Value2 = "a row of the user";
+                error = Assert.Throws<Exception>(() => TestEnvironment.Download(narrow, db, logic));
+                Assert.Equal(Translation.SHEET_NOT_COMPATIBLE, error.Message);
             }
         }
 

@@ -56,6 +56,7 @@ namespace DrateVex.Tests
             Assert.Equal(new[] { true, true, false, true, false, false }, new[] { defaults.IsRemember, defaults.IsProductionEnvironment, defaults.IsTestingEnvironment, defaults.LinkToCategoriesYes, defaults.LinkToCategoriesNo, defaults.DebugMode });
 
             Settings.Save(new Settings { Email = "dana@evnovo.example", Password = "secret", IsTestingEnvironment = true, LinkToCategoriesNo = true, DebugMode = true });
+            Assert.DoesNotContain("secret", File.ReadAllText(file));
             var loaded = Settings.Load();
             Assert.Equal(new object[] { "dana@evnovo.example", "secret", false, false, true, false, true, true }, new object[] { loaded.Email, loaded.Password, loaded.IsRemember, loaded.IsProductionEnvironment, loaded.IsTestingEnvironment, loaded.LinkToCategoriesYes, loaded.LinkToCategoriesNo, loaded.DebugMode });
         }

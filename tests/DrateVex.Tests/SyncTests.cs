@@ -4,6 +4,7 @@ using DrateVex.Core;
 using DrateVex.Core.Helpers;
 using DrateVex.Core.InternalDatabase;
 using Evnovo.Api.Http;
+using LiteDB;
 using Xunit;
 
 namespace DrateVex.Tests
@@ -26,6 +27,9 @@ namespace DrateVex.Tests
                 Assert.Single(db.AttachedDocuments.FindAll());
                 Assert.False(db.SyncStatus.FindAll().Single().Lock);
                 crack = db.Notes.FindOne(x => x.Subject == "Crack in slab").Id;
+                // The stored references name the collections that hold their records.
+                var included = db.Notes.Include(x => x.Status).Include(BsonExpression.Create("$.NoteDocuments[*].Document")).FindById(crack);
+                Assert.Equal(new[] { "Open", "Ground floor.pdf" }, new[] { included.Status.Name, included.NoteDocuments.Single().Document.Name });
                 paint = db.Notes.FindOne(x => x.Subject == "Paint missing on door").Id;
                 // Gone only locally: a resync that starts from the stored tokens does not bring it back.
                 db.Notes.Delete(paint);

@@ -90,6 +90,10 @@ namespace DrateVex.Tests
                 Assert.Equal("No project found with name 'Unknown project'", upload.Errors[0].Error.Message);
                 Assert.Equal(1, upload.CreatedEntities);
                 Assert.Null(TestEnvironment.Row(sheet, 8)[0]);
+
+                var narrow = TestEnvironment.NewSheet(logic.ColumnHeaders().Take(logic.ColumnCount() - 1).ToArray());
+                narrow.Cells[2, NoteBaseLogic.ColSubject + 1].Value2 = "Row 0";
+                Assert.Equal(Translation.SHEET_NOT_COMPATIBLE, Assert.Throws<Exception>(() => Upload(narrow, db, logic)).Message);
             }
         }
     }

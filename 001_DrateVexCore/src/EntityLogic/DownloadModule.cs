@@ -94,12 +94,13 @@ namespace DrateVex.Core.EntityLogic
         }
 
         /// <summary>
-        /// Every sheet column must match the expected header in order; a sheet wider than the
-        /// header list fails.
+        /// Every sheet column must match the expected header in order; a sheet wider or narrower
+        /// than the header list fails.
         /// </summary>
         bool CheckSheet(object[,] sheetContent)
         {
             var headerColumns = EntityInterface.ColumnHeaders();
+            if (sheetContent.GetLength(1) < headerColumns.Count()) return false;
 
             for (int ind_col = 0; ind_col < sheetContent.GetLength(1); ind_col++)
             {

@@ -209,8 +209,9 @@ namespace DrateVex.Core.EntityLogic
         {
             var columnHeaders = EntityInterface.ColumnHeaders();
 
-            // Every sheet column must match its expected header in order; an extra column beyond
-            // the expected headers fails the check.
+            // Every sheet column must match its expected header in order; an extra or a missing
+            // column fails the check.
+            if (sheetContent.GetLength(1) < columnHeaders.Count()) return false;
             for (int column = 1; column <= sheetContent.GetLength(1); column++)
             {
                 if (column > columnHeaders.Count() || sheetContent[1, column] != columnHeaders[column - 1])

@@ -2,6 +2,8 @@ using DrateVex.Core.Common;
 using System;
 using System.IO;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml.Serialization;
 
 namespace DrateVex.Core.Models
@@ -20,9 +22,19 @@ namespace DrateVex.Core.Models
         public string Email { get; set; }
 
         /// <summary>
-        /// Stored as serialized, in plain XML.
+        /// Read from an older file, where it stood in plain XML, but saved only as ProtectedPassword.
         /// </summary>
         public string Password { get; set; }
+
+        public bool ShouldSerializePassword() => false;
+
+        /// <summary>
+        /// The password encrypted for the current Windows user, so that the XML file does not hold it.
+        /// </summary>
+        public string ProtectedPassword {
+            get => string.IsNullOrEmpty(Password) ? Password : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.CurrentUser));
+            set => Password = string.IsNullOrEmpty(value) ? value : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+        }
 
         public Boolean IsProductionEnvironment { get; set; }
 
