@@ -88,7 +88,7 @@ namespace DrateVex.UserInterface.ViewModels
                     LoadingText = "Dumping..";
                     // The database reads and JSON writes run in a task off the UI thread. IsBusy
                     // and LoadingText are set from that thread.
-                    await Task.Factory.StartNew(() =>
+                    var dump = Task.Factory.StartNew(() =>
                     {
                         using (var db = new Database(Database.BuildDefaultPath(GlobalContext.ApiRequest.CurrentUser.Alias)))
                         {
@@ -132,12 +132,22 @@ namespace DrateVex.UserInterface.ViewModels
                            });
                         }
                         // This runs only if every dump completes. An exception skips it and is
-                        // rethrown at the await.
+                        // shown at the await below.
                         IsBusy = false;
                     });
+                    try
+                    {
+                        await dump;
+                    }
+                    catch (Exception e)
+                    {
+                        IsBusy = false;
+                        await OpenDialog("Error", e.Message);
+                        return;
+                    }
+                    await _dialogCoordinator.ShowMessageAsync(this, "", $"Dump succeeded");
                 }
             }
-            await _dialogCoordinator.ShowMessageAsync(this, "", $"Dump succeeded");
 
         }
 

@@ -94,6 +94,7 @@ namespace DrateVex.UserInterface.ViewModels
                     LoadingText = "Uploading data: Resync";
                     try
                     {
+                        Db.Dispose();
                         Db = new Database(Database.BuildDefaultPath(GlobalContext.ApiRequest.CurrentUser.Alias));
                         SyncLogic syncLogic = new SyncLogic(GlobalContext.ApiRequest, AbortToken);
                         // This second resync is limited to the projects named on the sheet, so the
@@ -129,6 +130,7 @@ namespace DrateVex.UserInterface.ViewModels
                     catch (Exception e2)
                     {
                         await OpenDialog("ERROR", e2.Message);
+                        return;
                     }
 
                     // When the user cancels, the result dialogs are skipped, but CloseAction still

@@ -99,6 +99,8 @@ namespace DrateVex.UserInterface.Views
                 catch (Exception) { }
             });
             thread.Name = "LiveReportWindowThread";
+            // A background thread does not keep the process alive once Excel closes.
+            thread.IsBackground = true;
             // WPF objects require a single-threaded apartment.
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
