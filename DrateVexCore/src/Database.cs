@@ -89,8 +89,6 @@ namespace DrateVex.Core
 
             BsonMapper.Global.Entity<IssueType>().DbRef(x => x.ParentChapter, "parentchapters");
 
-            BsonMapper.Global.Entity<Document>().DbRef(x => x.Folder, "folders");
-
             // A note holds its links to project, meeting, cell, issue type and status only as
             // references.
             BsonMapper.Global.Entity<Note>()

@@ -14,7 +14,7 @@ namespace DrateVex.Core
         {
             // The window is taken before any interactivity change so it can be re-activated at the
             // end on either path.
-            var sheet = app.ActiveWindow;
+            var window = app.ActiveWindow;
 
             // Nothing to do when Excel is not taking user input.
             if (!app.Interactive)
@@ -38,7 +38,7 @@ namespace DrateVex.Core
                 cell.Select();
             }
 
-            sheet.Activate();
+            window.Activate();
         }
 
         /// <summary>

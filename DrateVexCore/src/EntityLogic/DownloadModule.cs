@@ -55,7 +55,7 @@ namespace DrateVex.Core.EntityLogic
             }
             else
             {
-                throw new Exception("1. Sheet not compatible");
+                throw new Exception(Translation.SHEET_NOT_COMPATIBLE);
             }
         }
 
@@ -120,7 +120,7 @@ namespace DrateVex.Core.EntityLogic
             // Stays at 2 when no data row has a value, so appending starts at the first data row.
             NextFreeRow = 2;
 
-            for (int ind_row = 2; ind_row <= 2 + sheetContent.GetLength(0) - 2; ind_row++)
+            for (int ind_row = 2; ind_row <= sheetContent.GetLength(0); ind_row++)
             {
                 dynamic[] row = new dynamic[NumColumns];
 
@@ -182,7 +182,7 @@ namespace DrateVex.Core.EntityLogic
 
                 // Subtracting 2 turns the 1-based sheet row into the 0-based result row, the same
                 // shift as the copy above.
-                Excel.SetRow(newContent, row - (2), EntityInterface.ToExcelRow(Database, element));
+                Excel.SetRow(newContent, row - 2, EntityInterface.ToExcelRow(Database, element));
 
                 // Clears each processed entry from the caller's list, so the list holds only
                 // default values afterwards.

@@ -1,6 +1,7 @@
 using Evnovo.Api.Http;
 using Evnovo.Api.Http.Utils;
 using Evnovo.Api.Model.Annotations;
+using DrateVex.Core.EntityLogic.Annotations;
 using DrateVex.Core.Helpers;
 using DrateVex.Core.SheetLogic.Modules;
 using static DrateVex.Core.Helper.Util;
@@ -113,7 +114,7 @@ namespace DrateVex.Core.EntityLogic
             }
             else
             {
-                throw new Exception("1. Sheet not compatible");
+                throw new Exception(Translation.SHEET_NOT_COMPATIBLE);
             }
         }
 
@@ -151,7 +152,7 @@ namespace DrateVex.Core.EntityLogic
                 // which must be exactly "Point" or "Form".
                 if (typeof(T) == typeof(NoteBase))
                 {
-                    string typeName = (string)rowData[3];
+                    string typeName = rowData[NoteBaseLogic.ColType];
                     if (typeName == "Point")
                     {
                         uploadedType = typeof(Note);
@@ -260,13 +261,13 @@ namespace DrateVex.Core.EntityLogic
         {
             if (entity is Note)
             {
-                var resultId = await ApiInstance.CreateEntity<Note>(entity as Note, (entity as Note).Project.Id);
-                return resultId as T;
+                var created = await ApiInstance.CreateEntity<Note>(entity as Note, (entity as Note).Project.Id);
+                return created as T;
             }
             else if (entity is Form)
             {
-                var resultId = await ApiInstance.CreateEntity<Form>(entity as Form, (entity as Form).Project.Id);
-                return resultId as T;
+                var created = await ApiInstance.CreateEntity<Form>(entity as Form, (entity as Form).Project.Id);
+                return created as T;
             }
             else
             {
@@ -278,13 +279,13 @@ namespace DrateVex.Core.EntityLogic
         {
             if (entity is Note)
             {
-                var resultId = await ApiInstance.UpdateEntity<Note>(entity as Note, (entity as Note).Project.Id);
-                return resultId as T;
+                var updated = await ApiInstance.UpdateEntity<Note>(entity as Note, (entity as Note).Project.Id);
+                return updated as T;
             }
             else if (entity is Form)
             {
-                var resultId = await ApiInstance.UpdateEntity<Form>(entity as Form, (entity as Form).Project.Id);
-                return resultId as T;
+                var updated = await ApiInstance.UpdateEntity<Form>(entity as Form, (entity as Form).Project.Id);
+                return updated as T;
             }
             else
             {

@@ -113,13 +113,13 @@ namespace DrateVex.Core.InternalDatabase
             {
                 syncStatus.ContinuationTokens[entityName] = new Dictionary<string, string>();
             }
-            if (!syncStatus.ContinuationTokens[entityName].ContainsKey(projectId.ToString() ?? ""))
+            if (!syncStatus.ContinuationTokens[entityName].ContainsKey(projectId.ToString()))
             {
                 // Default token for a first sync of this entity and project, so the server returns
                 // everything since then.
-                syncStatus.ContinuationTokens[entityName][projectId.ToString() ?? ""] = "2000-01-01T00:00:01.123Z";
+                syncStatus.ContinuationTokens[entityName][projectId.ToString()] = "2000-01-01T00:00:01.123Z";
             }
-            string initialToken = syncStatus.ContinuationTokens[entityName][projectId.ToString() ?? ""];
+            string initialToken = syncStatus.ContinuationTokens[entityName][projectId.ToString()];
             int counter = 0;
             await syncAll(initialToken, delegate (SyncResult<T> result, ref bool cancel)
             {
@@ -142,7 +142,7 @@ namespace DrateVex.Core.InternalDatabase
                 }
                 // Token is only kept in the SyncStatus object; it reaches the database only
                 // through a later Upsert of the status.
-                syncStatus.ContinuationTokens[entityName][projectId.ToString() ?? ""] = result.ContinuationToken;
+                syncStatus.ContinuationTokens[entityName][projectId.ToString()] = result.ContinuationToken;
                 counter += result.Data.Count();
                 if (AbortToken.Cancel)
                 {

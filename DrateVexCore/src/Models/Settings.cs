@@ -109,11 +109,9 @@ namespace DrateVex.Core.Models
 
         private static string GetSettingsFilePath() {
             // The folder is created on first use, so saving works on a fresh profile.
-            var folder = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData));
-            var folder1 = Path.Combine(folder, "DrateVex");
-            if (!Directory.Exists(folder1)) { Directory.CreateDirectory(folder1); }
-            var path = Path.Combine(folder1, "settings.xml");
-            return path;
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DrateVex");
+            if (!Directory.Exists(folder)) { Directory.CreateDirectory(folder); }
+            return Path.Combine(folder, "settings.xml");
         }
 
         private static string GetSettingsString() {

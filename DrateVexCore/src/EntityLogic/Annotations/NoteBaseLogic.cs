@@ -380,24 +380,24 @@ namespace DrateVex.Core.EntityLogic.Annotations
             }
             else
             {
-                if (data[3] == "Point")
+                if (data[ColType] == "Point")
                 {
                     try
                     {
                         existing = db.Notes.FindById(id);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         throw new Exception($"The note with ID {id} does not exist in EVNOVO; maybe, it has been deleted.");
                     }
                 }
-                else if (data[3] == "Form")
+                else if (data[ColType] == "Form")
                 {
                     try
                     {
                         existing = db.Forms.FindById(id);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         throw new Exception($"The note with ID {id} does not exist in EVNOVO; maybe, it has been deleted.");
                     }
@@ -420,23 +420,23 @@ namespace DrateVex.Core.EntityLogic.Annotations
             // The version cell comes back as a number; an empty cell gives version 0.
             int version = (int)(data[ColVersion]??0.0);
 
-            string entityType = data[3];
+            string entityType = data[ColType];
             if (entityType != "Point" && entityType != "Form")
             {
                 throw new Exception("Type should be 'Point' or 'Form'");
             }
 
-            string projectName = (string) (data[4] ?? "").ToString().Trim();
-            string meetingTitle = (string) (data[5] ?? "").ToString().Trim();
-            string subject = (string) (data[ColSubject] ?? "").ToString().Trim();
-            string categoryName = (string) (data[ColCategory] ?? null)?.ToString().Trim();
-            string subCategoryName = (string) (data[ColSubCategory] ?? null)?.ToString().Trim();
-            string parentCellName = (string) (data[ColParentCell] ?? null)?.ToString().Trim();
-            string cellName = (string) (data[ColSubCell] ?? null)?.ToString().Trim();
-            string statusName = (string) (data[ColStatus] ?? "").ToString().Trim();
+            string projectName = (data[ColProject] ?? "").ToString().Trim();
+            string meetingTitle = (data[ColMeeting] ?? "").ToString().Trim();
+            string subject = (data[ColSubject] ?? "").ToString().Trim();
+            string categoryName = data[ColCategory]?.ToString().Trim();
+            string subCategoryName = data[ColSubCategory]?.ToString().Trim();
+            string parentCellName = data[ColParentCell]?.ToString().Trim();
+            string cellName = data[ColSubCell]?.ToString().Trim();
+            string statusName = (data[ColStatus] ?? "").ToString().Trim();
             DateTime? dueDate = Excel.ConvertDate(data[ColDueDate]);
-            string inChargeString = (string) (data[ColInCharge] ?? "").ToString().Trim();
-            string locString = (string) (data[ColDocs] ?? "").ToString().Trim();
+            string inChargeString = (data[ColInCharge] ?? "").ToString().Trim();
+            string docsString = (data[ColDocs] ?? "").ToString().Trim();
             DateTime date = Excel.ConvertDate(data[ColDate]) ?? DateTime.Now;
 
             // Comments can only be added on an existing entity, because the first comment is
@@ -460,10 +460,10 @@ namespace DrateVex.Core.EntityLogic.Annotations
             // These lookups run before the type branch, so an unknown person or document fails the
             // row for both points and forms.
             List<NoteInCharge> inCharges = UnflattenUserInCharge(inChargeString, existing?.NoteInCharge, AutoLinkCategory, db.ContactDetails, project, issueType);
-            List<NoteDocument> noteDocuments = UnflattenNoteDocuments(locString, existing?.NoteDocuments, db.Documents, db.Folders, project);
+            List<NoteDocument> noteDocuments = UnflattenNoteDocuments(docsString, existing?.NoteDocuments, db.Documents, db.Folders, project);
 
             NoteBase newEntity;
-            if (data[3] == "Point")
+            if (data[ColType] == "Point")
             {
                 SubCell cell = UnflattenCell(cellName, parentCellName, db.ParentCells, db.SubCells, project);
                 // A point requires a status that exists in its project; an empty status cell fails
@@ -517,14 +517,14 @@ namespace DrateVex.Core.EntityLogic.Annotations
                 {
                     template = db.FormTemplates.FindById(existingForm.TemplateId);
                 }
-                else if (data[7] != null)
+                else if (data[ColTemplate] != null)
                 {
-                    if (data[6] == null)
+                    if (data[ColTemplateType] == null)
                     {
                         throw new FormatException("Template type not defined");
                     }
-                    string templateType = data[6];
-                    string templateName = data[7];
+                    string templateType = data[ColTemplateType];
+                    string templateName = data[ColTemplate];
 
                     template = Util.ExistOrThrow(db.FormTemplates.Find(x =>
                         x.Subject == templateName &&
@@ -673,11 +673,7 @@ namespace DrateVex.Core.EntityLogic.Annotations
                 });
             }
 
-            if (entity is Form)
-            {
-                Form form = entity as Form;
-            }
-            else if (entity is Note)
+            if (entity is Note)
             {
                 Note note = entity as Note;
                 note.Status = db.ProjectStatuses.FindById(note.Status.Id);
