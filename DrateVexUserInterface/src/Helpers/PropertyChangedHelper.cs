@@ -21,12 +21,11 @@ namespace DrateVex.UserInterface.Helpers {
       new PropertyChangedEventArgs (GetNameFromLambda (propertyExpression));
 
     private static string GetNameFromLambda<T> (Expression<Func<T, object>> propertyExpression) {
-      var lambda = propertyExpression;
       // A value-type property such as an int is boxed to object, so the body is a Convert node
       // wrapping the member access.
-      var memberExpression = lambda.Body is UnaryExpression
-        ? ((UnaryExpression) lambda.Body).Operand as MemberExpression
-        : lambda.Body as MemberExpression;
+      var memberExpression = propertyExpression.Body is UnaryExpression
+        ? ((UnaryExpression) propertyExpression.Body).Operand as MemberExpression
+        : propertyExpression.Body as MemberExpression;
 
       var propertyInfo = memberExpression.Member as PropertyInfo;
       return propertyInfo.Name;

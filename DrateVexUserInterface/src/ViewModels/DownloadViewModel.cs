@@ -93,7 +93,7 @@ namespace DrateVex.UserInterface.ViewModels
             LoadingText = "Downloading data: Start";
             List<Guid> meetingIds = MeetingList.SelectedItems.Cast<MeetingListItem>().Select(x => Guid.Parse(x.Id)).ToList();
             NoteBaseLogic logic = new NoteBaseLogic(GlobalContext.ApiRequest, GlobalContext.Settings.LinkToCategoriesYes);
-            int numColumns = ((EntityLogicInterface<NoteBase>)logic).ColumnCount();
+            int numColumns = logic.ColumnCount();
             List<NoteBase> entities = Db.Notes.FindAll().Where(x => meetingIds.Contains(x.Meeting.Id)).Cast<NoteBase>()
                 .Concat(Db.Forms.FindAll().Where(x => meetingIds.Contains(x.Meeting.Id))).ToList();
             DownloadModule<NoteBase> download = new DownloadModule<NoteBase>(GlobalContext.ApiRequest, Db, logic, x => LoadingText = x);

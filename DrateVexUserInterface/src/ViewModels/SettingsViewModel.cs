@@ -171,7 +171,7 @@ namespace DrateVex.UserInterface.ViewModels
                 JsonSerializer serializer = new JsonSerializer();
                 // ToList materializes the records, so preprocess edits reach the serializer.
                 // Nothing is written back to the collection.
-                var result = collection.Find(x => x.EntityCreationDate > DateTime.Today.AddDays(-720)).ToList(); ;
+                var result = collection.Find(x => x.EntityCreationDate > DateTime.Today.AddDays(-720)).ToList();
 
                 foreach (var i in result)
                 {

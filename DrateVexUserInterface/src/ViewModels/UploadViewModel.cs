@@ -37,7 +37,6 @@ namespace DrateVex.UserInterface.ViewModels
                 Db = new Database(Database.BuildDefaultPath(GlobalContext.ApiRequest.CurrentUser.Alias));
                 SyncLogic syncLogic = new SyncLogic(GlobalContext.ApiRequest, AbortToken);
                 await syncLogic.FullResyncDatabase(this.LoadingTextSetLoadingProjects);
-                syncLogic = null;
             }
             catch (ApiException e)
             {
@@ -57,7 +56,7 @@ namespace DrateVex.UserInterface.ViewModels
 
             // upload sheet
 
-            Worksheet exportSheet = Excel.GetSheetByName(ExcelApp.ActiveWorkbook, "evnovo - points&forms");
+            Worksheet exportSheet = Excel.GetSheetByName(ExcelApp.ActiveWorkbook, SheetNames.Main);
 
             if (exportSheet != null)
             {
@@ -69,11 +68,11 @@ namespace DrateVex.UserInterface.ViewModels
                     Excel.UnprotectSheet(exportSheet);
                     // Filters are refreshed across the entity's column count, so the range read
                     // below is not cut short by hidden rows.
-                    Excel.RefreshFilters(exportSheet, ((EntityLogicInterface<NoteBase>)logic).ColumnCount());
+                    Excel.RefreshFilters(exportSheet, logic.ColumnCount());
 
                     LoadingText = "Uploading data: Read existing values";
 
-                    Range rg = Excel.GetRange(exportSheet, 1, 1, -1, ((EntityLogicInterface<NoteBase>)logic).ColumnCount());
+                    Range rg = Excel.GetRange(exportSheet, 1, 1, -1, logic.ColumnCount());
 
                     object[,] existingData = rg.Value2;
 
@@ -100,7 +99,6 @@ namespace DrateVex.UserInterface.ViewModels
                         // This second resync is limited to the projects named on the sheet, so the
                         // upload runs against their current server state.
                         await syncLogic.FullResyncDatabase(this.LoadingTextSetResync, projects);
-                        syncLogic = null;
                     }
                     catch (ApiException e)
                     {
@@ -159,7 +157,7 @@ namespace DrateVex.UserInterface.ViewModels
             }
             else
             {
-                await OpenDialog("Transaction aborted", "1. Sheet not found");
+                await OpenDialog(Translation.ABORTED, Translation.SHEET_NOT_FOUND);
             }
 
             CloseAction.Invoke();
@@ -167,7 +165,7 @@ namespace DrateVex.UserInterface.ViewModels
 
         public override void BeforeCloseAction(object param)
         {
-            Worksheet exportSheet = Excel.GetSheetByName(ExcelApp.ActiveWorkbook, "evnovo - points&forms");
+            Worksheet exportSheet = Excel.GetSheetByName(ExcelApp.ActiveWorkbook, SheetNames.Main);
             // The sheet is protected again on close, whether or not the upload ran or succeeded.
             Excel.ProtectSheet(exportSheet);
 

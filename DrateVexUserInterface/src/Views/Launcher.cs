@@ -74,10 +74,8 @@ namespace DrateVex.UserInterface.Views
             _actionName = actionName;
             // Starts a dedicated STA thread that runs its own dispatcher loop, so windows created
             // on it stay responsive independently of the caller's thread.
-            var thread = StartUiThread(() =>
+            StartUiThread(() =>
             {
-                var tt = currentWindowIntPtr;
-                
                 // Signals the constructor before Dispatcher.Run, which blocks this thread until
                 // its dispatcher shuts down.
                 _resetEvent.Set();
